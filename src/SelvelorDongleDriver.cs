@@ -125,6 +125,7 @@ namespace ZenleMex
             // The port is opened last so received bytes reach Parse only once the observer and
             // state machine are in place.
             _serialTransport.Open();
+            _sm.FireExternal(this, Trigger.Success);
         }
 
         #endregion
@@ -307,7 +308,7 @@ namespace ZenleMex
                                                                                    payload);
 
             IEnumerable<byte> ba = Enumerable.Empty<byte>();
-            var response = (byte)DeviceComProtocol.FrameType.DEVICE_COM_TYPE_MODEM_CMD;
+            var response = (byte)DeviceComProtocol.DeviceComFrameType.DEVICECOM_BLOB;
 
             ushort size = (UInt16)(3 + mf_payload.Length);
 
@@ -391,8 +392,9 @@ namespace ZenleMex
         {
             Boolean eol = false;
             // _eolIndex persists across Parse calls, so an EOL sequence split between two serial
-            // reads is still recognised. On any mismatch, matching restarts from the first EOL
-            // byte.
+            // reads is still recognised. On a mismatch, matching restarts from the first EOL
+            // byte, except that a byte equal to the first EOL byte keeps the match in place (1F
+            // before 1F 1F 2E, as when the CRC ends in 1F).
             if (EOL_SEQ[_eolIndex] == b)
             {
                 if (++_eolIndex == EOL_SEQ.Length)
@@ -401,7 +403,7 @@ namespace ZenleMex
                     eol = true;
                 }
             }
-            else
+            else if (b != EOL_SEQ[0])
             {
                 _eolIndex = 0;
             }
