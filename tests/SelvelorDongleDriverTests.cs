@@ -121,7 +121,8 @@ namespace ZenleMex.Tests
             Assert.Equal(2, _driver.DeviceCount);
             Assert.Equal(new[] { ("AABBCCDDEE01", -60, "01020304 102030"), ("AABBCCDDEE02", -75, "0A0B 55") },
                          postComplete.RouterEntries.Select(e => (e.MAC, e.RSSI, e.Data)));
-            Assert.Contains(DongleState.PublishComplete, _states);
+            lock (_states)
+                Assert.Contains(DongleState.PublishComplete, _states);
         }
 
         [Fact]
