@@ -47,6 +47,16 @@ namespace ZenleMex.Tests
 
         int SentAcks() => _transport.Sent.Count(f => f.FrameType == DeviceComFrameType.DEVICECOM_ACK);
 
+        /// <summary>
+        /// Sets a post interval of 10000 ms, enables the dongle and waits for SET_POST_INTERVAL.
+        /// </summary>
+        void EnableWithPostTableInterval()
+        {
+            _driver.PostTableInterval = 10000;
+            _transport.Receive(Modem(ModemCmd.MODEM_CMD_ENABLE_MODEM));
+            WaitFor(() => SentCommands().Any(c => c.Command == ModemCmd.MODEM_CMD_SET_POST_INTERVAL));
+        }
+
         static void WaitFor(Func<bool> condition, int seconds = 3)
         {
             var deadline = DateTime.Now.AddSeconds(seconds);
@@ -74,10 +84,7 @@ namespace ZenleMex.Tests
         [Fact]
         public void PostTableIntervalIsSentAfterEnableAndAnAckReturnsToEnabled()
         {
-            _driver.PostTableInterval = 10000;
-            _transport.Receive(Modem(ModemCmd.MODEM_CMD_ENABLE_MODEM));
-
-            WaitFor(() => SentCommands().Any(c => c.Command == ModemCmd.MODEM_CMD_SET_POST_INTERVAL));
+            EnableWithPostTableInterval();
             Assert.Equal(BitConverter.GetBytes(10000u), SentCommands().Last().Payload);
             Assert.Equal(0, SentAcks());
 
@@ -89,9 +96,7 @@ namespace ZenleMex.Tests
         [Fact]
         public void NackLeadsThroughTimeoutToNewReset()
         {
-            _driver.PostTableInterval = 10000;
-            _transport.Receive(Modem(ModemCmd.MODEM_CMD_ENABLE_MODEM));
-            WaitFor(() => SentCommands().Any(c => c.Command == ModemCmd.MODEM_CMD_SET_POST_INTERVAL));
+            EnableWithPostTableInterval();
 
             _transport.Receive(Frame(DeviceComFrameType.DEVICECOM_NAK, new byte[] { 0x80, 0x00 }));
 
