@@ -412,6 +412,9 @@ namespace ZenleMex
 
         private Boolean checkCrc(byte[] ba)
         {
+            // A chunk shorter than sequence, size, type and CRC (6 bytes) cannot be a frame.
+            if (ba.Length < 6)
+                return false;
             UInt16 rxCrc = BitConverter.ToUInt16(ba, ba.Length - 2);
             UInt16 computedCrc = SelvelorDongleTools.CCITT_CRC16(ba.SkipLast<Byte>(2).ToArray());
             return (computedCrc == rxCrc);
@@ -644,9 +647,9 @@ namespace ZenleMex
 
         private async Task resetDongleState(StateMachineStateArg arg)
         {
-            // There is no timeout while waiting for the dongle's IDLE or ENABLE reply. The state
-            // is left only through those frames or a send failure.
-            _sm.AwaitExternalTrigger(INDEFINATE_TIMEOUT, Trigger.ModemTimedOut);
+            // The dongle's IDLE or ENABLE reply is awaited for RESET_CMD_TIMEOUT. Without it the
+            // state times out and goes through ModemTimeout back to ModemReset.
+            _sm.AwaitExternalTrigger(RESET_CMD_TIMEOUT, Trigger.ModemTimedOut);
 
             SelvelorDongleError err;
             if ((err = await sendCommandAsync(DeviceComProtocol.ModemCmd.MODEM_CMD_RESET)) != SelvelorDongleError.None)

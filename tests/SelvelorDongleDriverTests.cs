@@ -66,10 +66,12 @@ namespace ZenleMex.Tests
         }
 
         [Fact]
-        public void StartSendsReset()
+        public void StartSendsResetThatTimesOutWithoutReply()
         {
             WaitFor(() => _transport.Sent.Count == 1);
             Assert.Equal(ModemCmd.MODEM_CMD_RESET, SentCommands().Single().Command);
+
+            WaitFor(() => _driver.BLEDongleState == DongleState.Timeout);
         }
 
         [Fact]
@@ -143,6 +145,11 @@ namespace ZenleMex.Tests
             Assert.Equal(SelvelorDongleError.CRCFailed, error.Error);
             Assert.Equal(1, _driver.DongleDiagnosticInfo.ReceivedPacketCount);
             Assert.Equal(1, _driver.DongleDiagnosticInfo.PacketCRCErrorCount);
+
+            // SOF-led chunks too short to hold a frame.
+            _transport.Receive(new byte[] { 0xDA, 0x1F, 0x1F, 0x2E });
+            _transport.Receive(new byte[] { 0xDA, 0x00, 0x00, 0x1F, 0x1F, 0x2E });
+            Assert.Equal(3, _driver.DongleDiagnosticInfo.PacketCRCErrorCount);
         }
 
         [Theory]
