@@ -15,7 +15,7 @@ namespace ZenleMex
         const int BAUD_RATE = 115200;
         const int NUM_DATA_BITS = 8;
         readonly SerialPort _serialPort;
-        static SerialPortListener.Serial.SerialPortManager _spManager;
+        readonly SerialPortListener.Serial.SerialPortManager _spManager;
 
         public SerialPortTransport(string portName, Logger logger = null) : base(logger)
         {
@@ -24,9 +24,8 @@ namespace ZenleMex
             _serialPort = new SerialPort(portName, BAUD_RATE, Parity.None, NUM_DATA_BITS, StopBits.One);
             _serialPort.Handshake = Handshake.None;
 
-            // The manager field is static, so creating a second transport replaces the manager
-            // that every instance uses. Only the newest port's manager is then reached through
-            // BytesToRead, IsOpen, Open, ReadBytesAsync and WriteBytesAsync.
+            // Each transport has its own manager, reached through BytesToRead, IsOpen, Open,
+            // ReadBytesAsync and WriteBytesAsync.
             _spManager = new SerialPortListener.Serial.SerialPortManager();
             _spManager.StartListening(portName, BAUD_RATE, Parity.None, NUM_DATA_BITS, StopBits.One);
 
@@ -89,9 +88,9 @@ namespace ZenleMex
             }
         }
         /// <summary>
-        /// Pairs each Windows device caption containing "(COM" with the first port name found in
-        /// that caption. Contains matching means COM1 can match a caption for COM10 if it comes
-        /// first in the list. Any failure, for example WMI being unavailable, gives an empty array.
+        /// Pairs each Windows device caption containing "(COM" with the port name that the caption
+        /// holds in parentheses, so COM1 does not match a caption for COM10. Any failure, for
+        /// example WMI being unavailable, gives an empty array.
         /// </summary>
         public static PortInformation[] GetPortInformation()
         {
@@ -112,7 +111,7 @@ namespace ZenleMex
                         foreach (string port in ports)
                         {
                             // look for a port that matches
-                            if (portNameCaption.Contains(port))
+                            if (portNameCaption.Contains("(" + port + ")"))
                             {
                                 portList.Add(new PortInformation(port, portNameCaption));
                                 break;
