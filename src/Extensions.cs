@@ -22,8 +22,8 @@ namespace ZenleMex
                     {
                         do
                         {
-                            yield return queue.Dequeue();
                             queue.Enqueue(enumerator.Current);
+                            yield return queue.Dequeue();
                         } while (enumerator.MoveNext());
                     }
                     else
