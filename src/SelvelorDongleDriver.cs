@@ -771,7 +771,7 @@ namespace ZenleMex
         {
             // Leaving Park goes through ModemReset, so the interval is marked to be resent.
             arg.UpdatePostTableInterval = true;
-            _sm.AwaitExternalTrigger(TimeSpan.FromMilliseconds(-1), Trigger.ModemTimedOut);
+            _sm.AwaitExternalTrigger(INDEFINATE_TIMEOUT, Trigger.ModemTimedOut);
 
             return Task.CompletedTask;
         }
