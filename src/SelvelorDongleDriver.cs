@@ -270,8 +270,8 @@ namespace ZenleMex
             SelvelorDongleError err = SelvelorDongleError.None;
 
             IEnumerable<byte> ba = Enumerable.Empty<byte>();
-            // 0x10 answers with ACK and 0x11 with NACK. The single payload byte stays zero.
-            var response = ack ? 0x10 : 0x11;
+            // The frame type answers with ACK or NAK. The single payload byte stays zero.
+            var response = ack ? DeviceComProtocol.DeviceComFrameType.DEVICECOM_ACK : DeviceComProtocol.DeviceComFrameType.DEVICECOM_NAK;
             var mf_payload = new byte[1];
 
             // Size is 3 plus the payload length. With the one-byte payload here that is 4, and the
