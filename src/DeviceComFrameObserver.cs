@@ -83,9 +83,7 @@ namespace ZenleMex
 		/// </summary>
 		public void OnNext(EventPattern<DeviceComFrameReceivedEventArgs> value)
 		{
-            List<DeviceComFrame> lcf = value.EventArgs.DeviceComFrames;
-
-            foreach (var d in lcf)
+            foreach (var d in value.EventArgs.DeviceComFrames)
             {
                 deviceComFrameHandler(d);
             }

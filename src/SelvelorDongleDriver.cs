@@ -218,8 +218,7 @@ namespace ZenleMex
 
         private void _deviceComFrameObserver_ModemResponseReceived(object sender, SelvelorDongleResponseReceivedEventArgs e)
         {
-            var modemRsp = e.ModemCmd;
-            Console.WriteLine($" Modem command {modemRsp}");
+            Console.WriteLine($" Modem command {e.ModemCmd}");
             switch (e.ModemCmd)
             {
                 case DeviceComProtocol.ModemCmd.MODEM_CMD_IDLE:

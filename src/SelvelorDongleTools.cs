@@ -28,8 +28,7 @@ namespace ZenleMex
 
             // Inverts the CRC, then swaps its two bytes, so 0x1234 is returned as 0x3412.
             crc = (ushort)~crc;
-            ushort tmp = crc;
-            crc = (ushort)((crc << 8) ^ ((tmp >> 8) & 0xFF));
+            crc = (ushort)((crc << 8) ^ ((crc >> 8) & 0xFF));
 
             return crc;
         }
